@@ -66,6 +66,8 @@ namespace WorkgroupSpeedMonitor
             resultGrid.DefaultCellStyle.ForeColor = this.ForeColor;
             resultGrid.ColumnHeadersDefaultCellStyle.ForeColor = this.ForeColor;
             this.Controls.Add(resultGrid);
+            // The grid is docked last, so it fills only the area that the panel and log box leave.
+            resultGrid.BringToFront();
 
             logBox = new TextBox { Dock = DockStyle.Bottom, Height = 80, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = this.BackColor, ForeColor = this.ForeColor, BorderStyle = BorderStyle.None, Font = new Font("Consolas", 8.5F) };
             this.Controls.Add(logBox);
@@ -273,9 +275,9 @@ namespace WorkgroupSpeedMonitor
 
         private string FormatB(long b)
         {
-            // Limits are strict: 1536 gives "1.5 KB", but exactly 1048576 gives "1024.0 KB".
-            if (b > 1048576) return ((double)b / 1048576).ToString("F1") + " MB";
-            if (b > 1024) return ((double)b / 1024).ToString("F1") + " KB";
+            // Limits are inclusive: 1536 gives "1.5 KB", and exactly 1048576 gives "1.0 MB".
+            if (b >= 1048576) return ((double)b / 1048576).ToString("F1") + " MB";
+            if (b >= 1024) return ((double)b / 1024).ToString("F1") + " KB";
             return b + " B";
         }
 

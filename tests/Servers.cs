@@ -1,0 +1,67 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace WorkgroupSpeedMonitor.Tests
+{
+    /// <summary>
+    /// Small servers on 127.0.0.1 for the jobs to talk to; each stops with its listener.
+    /// </summary>
+    public static class Servers
+    {
+        /// <summary>
+        /// A port that nothing listens on.
+        /// </summary>
+        public static int ClosedPort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Sends "HELLO" to each client that connects; closing the socket stops it.
+        /// </summary>
+        public static Socket Banner()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            Loop(() => { using (TcpClient c = l.AcceptTcpClient()) c.GetStream().Write(Encoding.ASCII.GetBytes("HELLO\r\n"), 0, 7); });
+            return l.Server;
+        }
+
+        /// <summary>
+        /// /missing answers 404, /moved answers 301 to /, anything else 200 with an X-Test header.
+        /// </summary>
+        public static HttpListener Http(out string url)
+        {
+            url = "http://127.0.0.1:" + ClosedPort() + "/";
+            HttpListener l = new HttpListener();
+            l.Prefixes.Add(url);
+            l.Start();
+            Loop(() =>
+            {
+                HttpListenerContext c = l.GetContext();
+                string path = c.Request.Url.AbsolutePath;
+                c.Response.StatusCode = path == "/missing" ? 404 : path == "/moved" ? 301 : 200;
+                if (path == "/moved") c.Response.RedirectLocation = "/";
+                c.Response.Headers["X-Test"] = "yes";
+                c.Response.Close();
+            });
+            return l;
+        }
+
+        /// <summary>
+        /// Runs one step of a server again and again on a background thread until it throws,
+        /// as it does once its listener is stopped.
+        /// </summary>
+        public static void Loop(Action step)
+        {
+            new Thread(() => { try { while (true) step(); } catch (Exception) { } }) { IsBackground = true }.Start();
+        }
+    }
+}
