@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -53,6 +55,21 @@ namespace WorkgroupSpeedMonitor.Tests
                 c.Response.Close();
             });
             return l;
+        }
+
+        /// <summary>
+        /// Makes a self-signed certificate for CN=name, valid for the given days, as name.pem
+        /// with its key in name.key; returns the certificate's path.
+        /// </summary>
+        public static string Certificate(string dir, string name, int days)
+        {
+            string cert = Path.Combine(dir, name + ".pem");
+            using (Process p = Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=" + name + " -days " + days + " -keyout " + Path.Combine(dir, name + ".key") + " -out " + cert) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                p.StandardError.ReadToEnd();
+                p.WaitForExit();
+            }
+            return cert;
         }
 
         /// <summary>

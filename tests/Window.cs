@@ -36,8 +36,8 @@ namespace WorkgroupSpeedMonitor.Tests
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (dialog == Form || !dialog.Visible || dialog.AcceptButton == null || !answered.Add(dialog)) continue;
-                    // A prompt has one TextBox; a Mono file dialog has an empty "File name" ComboBox.
-                    Control box = (Control)All(dialog).OfType<TextBox>().FirstOrDefault() ?? All(dialog).OfType<ComboBox>().First(c => c.Text == "");
+                    // A prompt has one TextBox; in a Mono file dialog the "File name" ComboBox is the editable one.
+                    Control box = (Control)All(dialog).OfType<TextBox>().FirstOrDefault() ?? All(dialog).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown);
                     box.Text = queue.Dequeue();
                     dialog.AcceptButton.PerformClick();
                 }
