@@ -111,12 +111,12 @@ namespace WorkgroupSpeedMonitor
                 {
                     // Trim drops any trailing newline so the address can be put straight into the
                     // lookup URL.
-                    string ip = wc.DownloadString("https://api.ipify.org").Trim();
+                    string ip = wc.DownloadString(System.Configuration.ConfigurationManager.AppSettings["PublicIpUrl"]).Trim();
                     resultGrid.Rows.Add("Public IP", ip);
                     // The inner catch keeps the public IP row when only the second service fails.
                     try
                     {
-                        string geo = wc.DownloadString("https://ipinfo.io/" + ip + "/json");
+                        string geo = wc.DownloadString(System.Configuration.ConfigurationManager.AppSettings["IpLookupUrl"] + ip + "/json");
                         // Long replies are cut to 200 characters so one cell stays readable.
                         resultGrid.Rows.Add("Lookup", geo.Length > 200 ? geo.Substring(0, 200) + "..." : geo);
                     }

@@ -42,18 +42,25 @@ namespace WorkgroupSpeedMonitor.Tests
         public static HttpListener Http(out string url)
         {
             url = "http://127.0.0.1:" + ClosedPort() + "/";
-            HttpListener l = new HttpListener();
-            l.Prefixes.Add(url);
-            l.Start();
-            Loop(() =>
+            return Http(url, c =>
             {
-                HttpListenerContext c = l.GetContext();
                 string path = c.Request.Url.AbsolutePath;
                 c.Response.StatusCode = path == "/missing" ? 404 : path == "/moved" ? 301 : 200;
                 if (path == "/moved") c.Response.RedirectLocation = "/";
                 c.Response.Headers["X-Test"] = "yes";
                 c.Response.Close();
             });
+        }
+
+        /// <summary>
+        /// Answers each request to url in turn.
+        /// </summary>
+        public static HttpListener Http(string url, Action<HttpListenerContext> answer)
+        {
+            HttpListener l = new HttpListener();
+            l.Prefixes.Add(url);
+            l.Start();
+            Loop(() => answer(l.GetContext()));
             return l;
         }
 
