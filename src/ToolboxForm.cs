@@ -11,6 +11,7 @@ namespace WorkgroupSpeedMonitor
     /// </summary>
     public class ToolboxForm : Form
     {
+        private FlowLayoutPanel panel;
         private DataGridView resultGrid;
         private TextBox logBox;
         private string theme;
@@ -25,7 +26,7 @@ namespace WorkgroupSpeedMonitor
             // copy BackColor and ForeColor when they are built.
             ApplyThemeColors();
 
-            FlowLayoutPanel panel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 130, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = true };
+            panel = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 130, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = true };
             AddBtn(panel, "Public IP", PublicIp);
             AddBtn(panel, "Ping Sweep", PingSweep);
             AddBtn(panel, "ARP Table", ArpTable);
@@ -133,7 +134,8 @@ namespace WorkgroupSpeedMonitor
             SetGrid("IP", "Status", "ms");
             System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();
             // Only hosts .1 to .20 are probed, each with a 300 ms timeout, so the worst case is
-            // about 6 seconds.
+            // about 6 seconds. The buttons are off meanwhile, so no other tool rebuilds the grid.
+            panel.Enabled = false;
             for (int i = 1; i <= 20; i++)
             {
                 string ip = baseIp + "." + i;
@@ -144,9 +146,11 @@ namespace WorkgroupSpeedMonitor
                 }
                 catch { resultGrid.Rows.Add(ip, "error", ""); }
                 // Pings run synchronously on the UI thread; this lets the grid repaint between
-                // hosts.
+                // hosts. A window closed meanwhile ends the sweep.
                 Application.DoEvents();
+                if (IsDisposed) return;
             }
+            panel.Enabled = true;
             Log("Sweep of first 20 hosts done.");
         }
 
@@ -595,6 +599,8 @@ namespace WorkgroupSpeedMonitor
             // MaxValue marks "no reply yet" and is printed as 0 if nothing answered.
             long min = long.MaxValue;
             long max = 0;
+            // As in the sweep, the buttons are off while the pings run.
+            panel.Enabled = false;
             for (int i = 1; i <= count; i++)
             {
                 try
@@ -605,9 +611,11 @@ namespace WorkgroupSpeedMonitor
                 }
                 catch { resultGrid.Rows.Add(i, "", "error"); }
                 // Same as the sweep: keeps the window painting between synchronous pings, up to 1
-                // s each.
+                // s each, and ends the job if the window was closed.
                 Application.DoEvents();
+                if (IsDisposed) return;
             }
+            panel.Enabled = true;
             // With no replies the average is shown as 0 rather than dividing by zero.
             double avg = ok > 0 ? (double)total / ok : 0;
             // Example: count 10 and 7 replies gives 30.0% loss.

@@ -36,6 +36,8 @@ namespace WorkgroupSpeedMonitor.Tests
         {
             using (Window w = new Window())
             {
+                // Another tool clicked while the sweep runs leaves the sweep's grid alone.
+                w.AtFirstRow(() => w.Button("WOL History").PerformClick());
                 Assert.Equal(20, w.Click("Ping Sweep", "127.0.0").Count(r => r.Contains("| Success |")));
                 Assert.Contains("Sweep of first 20 hosts done.", w.Log);
             }
@@ -137,6 +139,10 @@ namespace WorkgroupSpeedMonitor.Tests
             {
                 Assert.Equal(3, w.Click("Continuous Ping", "127.0.0.1", "3").Count(r => r.EndsWith("| OK")));
                 Assert.Contains("loss 0.0%", w.Log);
+                // Closing the window while the pings run ends the job there.
+                w.AtFirstRow(w.Form.Close);
+                w.Click("Continuous Ping", "127.0.0.1", "3");
+                Assert.True(w.Form.IsDisposed);
             }
         }
 

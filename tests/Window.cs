@@ -16,9 +16,13 @@ namespace WorkgroupSpeedMonitor.Tests
     {
         public readonly ToolboxForm Form = new ToolboxForm("Mocha");
 
-        public Window() { Form.Show(); }
+        public readonly DataGridView Grid;
 
-        public DataGridView Grid { get { return Form.Controls.OfType<DataGridView>().Single(); } }
+        public Window()
+        {
+            Form.Show();
+            Grid = Form.Controls.OfType<DataGridView>().Single();
+        }
 
         public string Log { get { return Form.Controls.OfType<TextBox>().Single().Text; } }
 
@@ -43,10 +47,24 @@ namespace WorkgroupSpeedMonitor.Tests
                 }
             };
             Application.Idle += idle;
-            try { All(Form).OfType<Button>().Single(b => b.Text == button).PerformClick(); }
+            try { Button(button).PerformClick(); }
             finally { Application.Idle -= idle; }
             Assert.Empty(queue);
             return Rows;
+        }
+
+        public Button Button(string text)
+        {
+            return All(Form).OfType<Button>().Single(b => b.Text == text);
+        }
+
+        /// <summary>
+        /// Runs the action once from the message loop, as soon as the running job has added its first row.
+        /// </summary>
+        public void AtFirstRow(Action action)
+        {
+            bool posted = false;
+            Grid.RowsAdded += (s, e) => { if (!posted) { posted = true; Form.BeginInvoke(action); } };
         }
 
         private static IEnumerable<Control> All(Control parent)
