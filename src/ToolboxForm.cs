@@ -163,6 +163,7 @@ namespace WorkgroupSpeedMonitor
                 var p = System.Diagnostics.Process.Start(psi);
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                p.Close();
                 foreach (string line in output.Split('\n'))
                 {
                     string[] parts = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -184,6 +185,7 @@ namespace WorkgroupSpeedMonitor
                 var p = System.Diagnostics.Process.Start(psi);
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
+                p.Close();
                 bool inIpv4 = false;
                 foreach (string line in output.Split('\n'))
                 {
@@ -257,6 +259,7 @@ namespace WorkgroupSpeedMonitor
                     resultGrid.Rows.Add("Status", (int)resp.StatusCode + " " + resp.StatusDescription);
                     foreach (string key in resp.Headers.AllKeys)
                         resultGrid.Rows.Add(key, resp.Headers[key]);
+                    resp.Close();
                 }
                 else Log("HTTP failed: " + ex.Message);
             }
@@ -483,11 +486,14 @@ namespace WorkgroupSpeedMonitor
             {
                 var psi = new System.Diagnostics.ProcessStartInfo("openssl", "s_client -connect " + host + ":" + portNumber + " -servername " + host) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
                 var p = System.Diagnostics.Process.Start(psi);
-                string outp = p.StandardOutput.ReadToEnd();
-                string err = p.StandardError.ReadToEnd();
-                // Both streams have been read to the end before this wait, so the 15-second limit
-                // only covers the time after output has closed.
-                if (!p.WaitForExit(15000)) { p.Kill(); Log("openssl timed out"); return; }
+                var outRead = p.StandardOutput.ReadToEndAsync();
+                var errRead = p.StandardError.ReadToEndAsync();
+                // Both streams are read in the background, so the 15-second limit covers the
+                // whole run, and a full stderr pipe cannot stall openssl.
+                if (!p.WaitForExit(15000)) { p.Kill(); p.Close(); Log("openssl timed out"); return; }
+                string outp = outRead.Result;
+                string err = errRead.Result;
+                p.Close();
                 string combined = outp + "\r\n" + err;
                 foreach (string line in combined.Split('\n'))
                     if (!string.IsNullOrWhiteSpace(line)) resultGrid.Rows.Add(line.Trim());
@@ -618,8 +624,8 @@ namespace WorkgroupSpeedMonitor
             panel.Enabled = true;
             // With no replies the average is shown as 0 rather than dividing by zero.
             double avg = ok > 0 ? (double)total / ok : 0;
-            // Example: count 10 and 7 replies gives 30.0% loss.
-            double loss = ((double)(count - ok) * 100 / count);
+            // Example: count 10 and 7 replies gives 30.0% loss; a count of 0 shows 0.
+            double loss = count > 0 ? ((double)(count - ok) * 100 / count) : 0;
             Log(string.Format("min {0} / avg {1:F1} / max {2} / loss {3:F1}%", min == long.MaxValue ? 0 : min, avg, max, loss));
         }
 
@@ -682,6 +688,7 @@ namespace WorkgroupSpeedMonitor
                         var resp = (System.Net.HttpWebResponse)ex.Response;
                         string loc = resp.Headers["Location"] ?? "";
                         resultGrid.Rows.Add(step, (int)resp.StatusCode, loc);
+                        resp.Close();
                         if (!string.IsNullOrEmpty(loc)) url = new Uri(new Uri(url), loc).ToString(); else break;
                     }
                     else { Log(ex.Message); break; }
