@@ -522,13 +522,13 @@ namespace WorkgroupSpeedMonitor
                     ssl.AuthenticateAsClient(host);
                     // The chain is built locally from the leaf, so the levels come from this
                     // machine's stores and may differ from what the server sent.
-                    var chain2 = new System.Security.Cryptography.X509Certificates.X509Chain();
+                    var builtChain = new System.Security.Cryptography.X509Certificates.X509Chain();
                     var leaf = new System.Security.Cryptography.X509Certificates.X509Certificate2(ssl.RemoteCertificate);
                     // The Build result is not checked; ChainElements is listed whether or not
                     // validation passed.
-                    chain2.Build(leaf);
+                    builtChain.Build(leaf);
                     int i = 0;
-                    foreach (System.Security.Cryptography.X509Certificates.X509ChainElement el in chain2.ChainElements)
+                    foreach (System.Security.Cryptography.X509Certificates.X509ChainElement el in builtChain.ChainElements)
                     {
                         var cer = el.Certificate;
                         // Element 0 is always the leaf; each later element is one step closer to
