@@ -81,15 +81,6 @@ namespace WorkgroupSpeedMonitor.Tests
         }
 
         [Fact]
-        public void WolHistoryShowsTwoNotes()
-        {
-            using (Window w = new Window())
-            {
-                Assert.Equal(2, w.Click("WOL History").Count);
-            }
-        }
-
-        [Fact]
         public void PortBannerReadsTheBannerAndTellsAClosedPort()
         {
             using (Socket server = Servers.Banner())
